@@ -10,7 +10,6 @@ namespace PersonalViewManager.Tests
 {
     public class FormTests
     {
-        static readonly Guid Alex = new Guid("10000000-0000-0000-0000-000000000001");
         static readonly Guid Carl = new Guid("10000000-0000-0000-0000-000000000003");
 
         static MainForm OpenMainForm(StandInService service, Guid? userId = null)
@@ -31,7 +30,7 @@ namespace PersonalViewManager.Tests
         {
             using (MainForm form = OpenMainForm(SampleOrganization()))
             {
-                Assert.Equal(Alex, form.currentUserId);
+                Assert.Equal(new Guid("10000000-0000-0000-0000-000000000001"), form.currentUserId);
                 Assert.Equal(new[] { "", "Account", "Case", "Contact" }, form.crmEntities.Select(e => e.EntityDisplayName));
                 Assert.Equal(new[] { null, "Alex Admin", "Brenda Sales", "Carl Service" }, form.usersComboBox.Items.Cast<User>().Select(u => u.FullName));
             }
@@ -71,17 +70,20 @@ namespace PersonalViewManager.Tests
             }
         }
 
-        static void Select(SharingForm form, string userName)
-        {
-            form.sharesGrid.ClearSelection();
-            form.sharesGrid.Rows.Cast<DataGridViewRow>().Single(r => (string)r.Cells[0].Value == userName).Selected = true;
-        }
-
         [Fact]
-        public void OpeningListsWhoTheViewIsSharedWithAndTheirRights()
+        public void SharingButtonOpensTheSharingWindowListingWhoTheSelectedViewIsSharedWith()
         {
-            using (SharingForm form = OpenSharingForm(SampleOrganization(), "Brenda's Contacts"))
-                Assert.Equal(new[] { "Alex Admin|True|False|False|False|False|True", "Carl Service|True|True|True|True|True|True" }, Rows(form.sharesGrid, 0));
+            using (MainForm form = OpenMainForm(SampleOrganization(), Carl))
+            {
+                form.viewsGrid.ClearSelection();
+                form.viewsGrid.Rows[2].Selected = true;
+                string[] shares = null;
+                EventHandler readAndClose = (sender, e) => { SharingForm sharing = Application.OpenForms.OfType<SharingForm>().Single(); shares = Rows(sharing.sharesGrid, 0); sharing.Close(); };
+                Application.Idle += readAndClose;
+                form.sharingButton.PerformClick();
+                Application.Idle -= readAndClose;
+                Assert.Equal(new[] { "Alex Admin|True|False|False|False|False|True", "Carl Service|True|True|True|True|True|True" }, shares);
+            }
         }
 
         [Fact]
@@ -103,7 +105,7 @@ namespace PersonalViewManager.Tests
             StandInService service = SampleOrganization();
             using (SharingForm form = OpenSharingForm(service, "My Hot Accounts"))
             {
-                Select(form, "Carl Service");
+                form.sharesGrid.Rows[0].Selected = true;
                 form.removeButton.PerformClick();
                 Assert.Empty(Rows(form.sharesGrid, 0));
                 Assert.Equal("Carl Service", form.removeList.Single().UserName);
@@ -118,7 +120,7 @@ namespace PersonalViewManager.Tests
             StandInService service = SampleOrganization();
             using (SharingForm form = OpenSharingForm(service, "Brenda's Contacts"))
             {
-                Select(form, "Alex Admin");
+                form.sharesGrid.Rows[0].Selected = true;
                 form.removeButton.PerformClick();
                 form.usersComboBox.SelectedItem = form.usersComboBox.Items.Cast<User>().Single(u => u.FullName == "Brenda Sales");
                 form.addButton.PerformClick();

@@ -167,7 +167,7 @@ namespace CrmStandIn
     /// </summary>
     class StandInConfiguration : IServiceConfiguration<IOrganizationService>, IEndpointSwitch
     {
-        static Exception Unused => new NotSupportedException("not part of the CRM stand-in");
+        static Exception Unused => new NotSupportedException();
 
         public ServiceEndpoint CurrentServiceEndpoint { get; set; } = new ServiceEndpoint(new ContractDescription("StandIn"));
         public Uri AlternateEndpoint => null;
