@@ -64,6 +64,7 @@ namespace CrmStandIn
             QueryExpression expression = query is FetchExpression fetch ? FromFetch(XElement.Parse(fetch.Query)) : (QueryExpression)query;
             LinkEntity link = expression.LinkEntities.FirstOrDefault();
             List<Entity> rows = new List<Entity>();
+            HashSet<string> keys = new HashSet<string>();
             foreach (Entity record in Visible(expression.EntityName).Where(r => Matches(r, expression.Criteria)))
             {
                 IEnumerable<Entity> linkedRecords = link == null ? new Entity[] { null } : Visible(link.LinkToEntityName)
@@ -76,7 +77,7 @@ namespace CrmStandIn
                     if (linked != null)
                         foreach (string column in link.Columns.Columns.Where(linked.Contains))
                             row[link.EntityAlias + "." + column] = new AliasedValue(link.LinkToEntityName, column, linked[column]);
-                    if (!expression.Distinct || !rows.Any(r => Key(r) == Key(row))) rows.Add(row);
+                    if (!expression.Distinct || keys.Add(Key(row))) rows.Add(row);
                 }
             }
             return new EntityCollection(rows) { EntityName = expression.EntityName };
