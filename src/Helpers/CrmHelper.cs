@@ -76,7 +76,7 @@ namespace PersonalViewManager.Helpers
                                                       </entity>
                                                     </fetch>",selectedUserQuery.UserQueryId);
             EntityCollection fetchResult = proxy.RetrieveMultiple(new FetchExpression(fetch));
-            List<ShareAccess> lstUSersSharedWith = new List<ShareAccess>();
+            List<ShareAccess> lstUsersSharedWith = new List<ShareAccess>();
             // A user with a share record on this view yields one row; distinct='true' keeps a
             // single row per user and mask combination.
             ShareAccess share_Access; AccessRights rights;
@@ -94,9 +94,9 @@ namespace PersonalViewManager.Helpers
                 share_Access.HasWrite = rights.HasFlag(AccessRights.WriteAccess); share_Access.HasDelete = rights.HasFlag(AccessRights.DeleteAccess);
                 share_Access.HasShare = rights.HasFlag(AccessRights.ShareAccess); share_Access.HasAppend = rights.HasFlag(AccessRights.AppendAccess);
                 share_Access.HasAssign = rights.HasFlag(AccessRights.AssignAccess);
-                lstUSersSharedWith.Add(share_Access);
+                lstUsersSharedWith.Add(share_Access);
             }
-            return lstUSersSharedWith;
+            return lstUsersSharedWith;
         }
 
         internal static List<UserQuery> GetUserQueriesSharedWithUser(Guid userId, OrganizationServiceProxy service)
