@@ -6,6 +6,7 @@ using Microsoft.Xrm.Sdk.Query;
 using Microsoft.Xrm.Sdk.Client;
 using PersonalViewManager.DataClasses;
 using System.ComponentModel;
+using Microsoft.Crm.Sdk;
 using Microsoft.Crm.Sdk.Messages;
 using Microsoft.Xrm.Sdk.Messages;
 using Microsoft.Xrm.Sdk.Metadata;
@@ -143,7 +144,7 @@ namespace PersonalViewManager.Helpers
             userQueryQuery.ColumnSet.AddColumn("returnedtypecode");
             userQueryQuery.ColumnSet.AddColumn("ownerid");
             // Query type 16 is left out, matching the same filter in the shared-views query.
-            userQueryQuery.Criteria.AddCondition(new ConditionExpression("querytype", ConditionOperator.NotEqual, 16));
+            userQueryQuery.Criteria.AddCondition(new ConditionExpression("querytype", ConditionOperator.NotEqual, UserQueryQueryType.OfflineFilters));
             EntityCollection fetchResult = service.RetrieveMultiple(userQueryQuery);
             List<UserQuery> uQueries = new List<UserQuery>();
             foreach (Entity entity in fetchResult.Entities)
