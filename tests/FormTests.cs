@@ -78,7 +78,7 @@ namespace PersonalViewManager.Tests
                 form.viewsGrid.ClearSelection();
                 form.viewsGrid.Rows[2].Selected = true;
                 string[] shares = null;
-                EventHandler readAndClose = (sender, e) => { SharingForm sharing = Application.OpenForms.OfType<SharingForm>().Single(); shares = Rows(sharing.sharesGrid, 0); sharing.Close(); };
+                EventHandler readAndClose = (sender, e) => { SharingForm sharing = Application.OpenForms.OfType<SharingForm>().SingleOrDefault(); if (sharing?.shares == null) return; shares = Rows(sharing.sharesGrid, 0); sharing.Close(); };
                 Application.Idle += readAndClose;
                 form.sharingButton.PerformClick();
                 Application.Idle -= readAndClose;
